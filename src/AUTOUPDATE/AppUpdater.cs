@@ -207,7 +207,7 @@ namespace AutoUpdate
             long contentLength = response.ContentLength;
             response.Close();
 
-            if (contentLength > 0)  //网络上文件有时可能为0
+            if (contentLength != 0)  //网络上文件有时可能为0
             {
                 WebClient client = new WebClient();
                 client.DownloadFile(UpdaterUrl, downUrl);

@@ -61,6 +61,7 @@ namespace AutoUpdate.Tests
             string prefix = "http://127.0.0.1:" + ((IPEndPoint)probe.LocalEndpoint).Port + "/";
             probe.Stop();
             string body = Local;
+            bool chunked = false;
             HttpListener listener = new HttpListener();
             listener.Prefixes.Add(prefix);
             listener.Start();
@@ -70,7 +71,10 @@ namespace AutoUpdate.Tests
                 {
                     HttpListenerContext context = listener.GetContext();
                     byte[] bytes = Encoding.UTF8.GetBytes(body);
-                    context.Response.ContentLength64 = bytes.Length;
+                    if (chunked)
+                        context.Response.SendChunked = true;
+                    else
+                        context.Response.ContentLength64 = bytes.Length;
                     context.Response.OutputStream.Write(bytes, 0, bytes.Length);
                     context.Response.Close();
                 }
@@ -82,6 +86,13 @@ namespace AutoUpdate.Tests
                 updater.DownAutoUpdateFile(folder);
                 Assert.Equal(Local, File.ReadAllText(Path.Combine(folder, "UpdateList.xml")));
 
+                // A response sent in chunks has no Content-Length (-1) and is still downloaded.
+                chunked = true;
+                string streamed = Path.Combine(dir, "streamed");
+                updater.DownAutoUpdateFile(streamed);
+                Assert.Equal(Local, File.ReadAllText(Path.Combine(streamed, "UpdateList.xml")));
+
+                chunked = false;
                 body = "";
                 string empty = Path.Combine(dir, "empty");
                 updater.DownAutoUpdateFile(empty);
