@@ -33,8 +33,7 @@ namespace AutoUpdate
         /// <returns></returns>
         public XmlNode FindNode(string xPath)
         {
-            XmlNode node = this.SelectSingleNode(xPath);
-            return node;
+            return this.SelectSingleNode(xPath);
         }
 
         /// <summary>
@@ -44,9 +43,7 @@ namespace AutoUpdate
         /// <returns>节点值</returns>
         public string GetNodeValue(string xPath)
         {
-            XmlNode xn = this.SelectSingleNode(xPath);   //取得指定路径的节点        
-            string node_value = xn.InnerText;            //取得节点值
-            return node_value;
+            return this.SelectSingleNode(xPath).InnerText;   //取得指定路径的节点值
         }
         /// <summary>
         /// 取得指定节点列表
@@ -54,8 +51,7 @@ namespace AutoUpdate
         /// <param name="xPath">取得自"Configuration/UpdateFileList/File"节点下的列表</param>
         public XmlNodeList GetNodeList(string xPath)
         {
-            XmlNodeList xn = this.SelectSingleNode(xPath).ChildNodes;
-            return xn;
+            return this.SelectSingleNode(xPath).ChildNodes;
         }
     }
 }
