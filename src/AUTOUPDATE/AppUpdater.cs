@@ -200,7 +200,7 @@ namespace AutoUpdate
                 Directory.CreateDirectory(downpath);
             }
 
-            string downUrl = downpath + "/UpdateList.xml";
+            string downFile = downpath + "/UpdateList.xml";
 
             WebRequest request = WebRequest.Create(UpdaterUrl);
             WebResponse response = request.GetResponse();
@@ -210,7 +210,7 @@ namespace AutoUpdate
             if (contentLength != 0)  //网络上文件有时可能为0
             {
                 WebClient client = new WebClient();
-                client.DownloadFile(UpdaterUrl, downUrl);
+                client.DownloadFile(UpdaterUrl, downFile);
             }
         }
         #endregion
