@@ -6,7 +6,6 @@ using System.Collections;
 using System.Net;
 using System.Xml;
 using System.Windows.Forms;
-using AutoUpdate;
 using System.Reflection;
 using log4net;
 
@@ -64,7 +63,7 @@ namespace AutoUpdate
         /// 查找需要升级的文件，并将它们储存在一个哈希表(updateFileList)中
         /// </summary>
         /// <param name="serverXmlFile">服务器上XML描述文件的路径</param>
-        /// <param name="localXmlFile">本地XML描述文件")</param>
+        /// <param name="localXmlFile">本地XML描述文件</param>
         /// <param name="updateFileList">升级文件名,作为Key值存储的是升级文件路径</param>
         /// <returns>-1表示没有找到自动升级文件，0表示没有要升级的文件，大于0表示要升级的文件个数</returns>
         public int CheckForUpdate(string serverXmlFile, string localXmlFile, out Hashtable updateFileList)

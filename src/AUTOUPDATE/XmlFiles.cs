@@ -16,7 +16,7 @@ namespace AutoUpdate
 
         //2．构造方法
         /// <summary>
-        /// 构造XmlHelper,并将传入string对象做为XML文件名
+        /// 构造XmlFiles,并将传入string对象做为XML文件名
         /// </summary>
         /// <param name="xmlFile">XML配置文件对象</param>
         public XmlFiles(string xmlFile)
